@@ -927,16 +927,16 @@ public sealed class ControlsForm : Form
         autoAcqPressRow.SetBoundGuid(g); autoAcqPressRow.SetBoundKey(az.PressButton);
         // A missing modifier is stored as -1. The key code and key modifiers are zeroed so each
         // row keeps only the imported device bind.
-        autoAcqFwdRow.SetBinderCode(az.FwdSlot.Modifier ?? -1);
-        autoAcqAftRow.SetBinderCode(az.AftSlot.Modifier ?? -1);
-        autoAcqPressRow.SetBinderCode(az.PressSlot.Modifier ?? -1);
+        autoAcqFwdRow.SetBinderCode(az.FwdModifiers.Modifier ?? -1);
+        autoAcqAftRow.SetBinderCode(az.AftModifiers.Modifier ?? -1);
+        autoAcqPressRow.SetBinderCode(az.PressModifiers.Modifier ?? -1);
         autoAcqPressRow.SetButtonCode(0);
         autoAcqAftRow.SetButtonCode(0);
         autoAcqFwdRow.SetButtonCode(0);
         autoAcqPressRow.SetModifierCode(0);
         autoAcqAftRow.SetModifierCode(0);
         autoAcqFwdRow.SetModifierCode(0);
-        return $"Auto Acq Switch — FWD {BindText(az.FwdButton, az.FwdSlot.Modifier)}, AFT {BindText(az.AftButton, az.AftSlot.Modifier)}, PRESS {BindText(az.PressButton, az.PressSlot.Modifier)}";
+        return $"Auto Acq Switch — FWD {BindText(az.FwdButton, az.FwdModifiers.Modifier)}, AFT {BindText(az.AftButton, az.AftModifiers.Modifier)}, PRESS {BindText(az.PressButton, az.PressModifiers.Modifier)}";
     }
 
     private string ImportHelmetVisor(List<Guid> wanted, ref bool nothingFound)
@@ -952,10 +952,10 @@ public sealed class ControlsForm : Form
         visorRow.SetBoundKey(visor.Button);
         // Same rule as Auto Acq: the modifier is -1 when absent, and any keyboard bind on the row
         // is cleared.
-        visorRow.SetBinderCode(visor.Slot.Modifier ?? -1);
+        visorRow.SetBinderCode(visor.Modifiers.Modifier ?? -1);
         visorRow.SetButtonCode(0);
         visorRow.SetModifierCode(0);
-        return "Helmet Visor — " + BindText(visor.Button, visor.Slot.Modifier);
+        return "Helmet Visor — " + BindText(visor.Button, visor.Modifiers.Modifier);
     }
 
     private string ImportUndesignate(List<Guid> wanted, ref bool nothingFound)
@@ -969,10 +969,10 @@ public sealed class ControlsForm : Form
 
         undesignateRow.SetBoundGuid(undesig.DeviceGuid.ToString());
         undesignateRow.SetBoundKey(undesig.Button);
-        undesignateRow.SetBinderCode(undesig.Slot.Modifier ?? -1);
+        undesignateRow.SetBinderCode(undesig.Modifiers.Modifier ?? -1);
         undesignateRow.SetButtonCode(0);
         undesignateRow.SetModifierCode(0);
-        return "Undesignate — " + BindText(undesig.Button, undesig.Slot.Modifier);
+        return "Undesignate — " + BindText(undesig.Button, undesig.Modifiers.Modifier);
     }
 
     private void OnTick()

@@ -1,4 +1,5 @@
 using Vortice.DirectInput;
+using App.HookInstaller;
 
 namespace DcsWebDatalink;
 
@@ -6,4 +7,5 @@ namespace DcsWebDatalink;
 public readonly record struct TdcBindingImport(Guid DeviceGuid, int AxisX, int AxisY);
 
 /// <summary>Resolved AUTO ACQ bindings: the device and its forward/aft/press buttons.</summary>
-public readonly record struct AutoAcqBindingImport(Guid DeviceGuid, int FwdButton, int AftButton, int PressButton);
+public readonly record struct AutoAcqBindingImport(Guid DeviceGuid, int FwdButton, int AftButton, int PressButton,
+    BindingModifiers FwdModifiers, BindingModifiers AftModifiers, BindingModifiers PressModifiers);

@@ -1,3 +1,4 @@
+using App.HookInstaller;
 namespace DcsWebDatalink;
 
 /// <summary>
@@ -36,7 +37,7 @@ public sealed record DeployStatus(ArtifactState Overlay, ArtifactState Lua, Arti
         // count as drift.
         if (!settings.SaPageEnabled)
             overlay = lua = lantirn = ArtifactState.NotShipped;
-        else if (!OverlayInstaller.IsValidGameFolder(settings.DcsGameFolder))
+        else if (!GamePaths.IsDcsInstallRoot(settings.DcsGameFolder))
             overlay = lua = lantirn = ArtifactState.NoFolder;
         else
         {

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using App.HookInstaller;
 
 namespace DcsWebDatalink;
 
@@ -217,7 +218,7 @@ public static class HealthCheck
     /// </summary>
     public static HealthInputs Gather(AppSettings settings, DcsConnection connection)
     {
-        bool configured = OverlayInstaller.IsValidGameFolder(settings.DcsGameFolder)
+        bool configured = GamePaths.IsDcsInstallRoot(settings.DcsGameFolder)
                           && !string.IsNullOrEmpty(settings.DcsSavedGamesFolder);
         bool dcsRunning = SaPage.IsDcsRunning();
 
@@ -271,7 +272,7 @@ public static class HealthCheck
                 raw = sr.ReadToEnd();
             var t = OverlayLog.Parse(raw);
             return new OverlayLogFacts(true, File.GetLastWriteTimeUtc(p),
-                t.AppVersion, t.MmfOpened, t.MmfMode, t.Crash, t.Injectors, t.Tail)
+                t.AppVersion, t.MmfOpened, t.MmfMode, t.Tail, t.Injectors, t.Crash)
             {
                 Pid = t.Pid
             };

@@ -11,10 +11,10 @@ public static class OverlayLog
     // handle direction, the recent diagnostic tail, the distinctive injector lines and the
     // last fatal crash, plus the init thread PID. Any part that can't be found comes back
     // null/empty.
-    public static (string? BuildVersion,
-                   bool MfdSharedMemOpened, string? MfdSharedMemAccess,
-                   string LogTailExcerpt, string LastInjectorLines, string LastCrash,
-                   int? InitThreadPid) Parse(string? text)
+    public static (string? AppVersion,
+                   bool MmfOpened, string? MmfMode,
+                   string Tail, string Injectors, string Crash,
+                   int? Pid) Parse(string? text)
     {
         if (string.IsNullOrEmpty(text))
             return (null, false, null, "", "", "", null);

@@ -494,10 +494,10 @@ public sealed class TdcConfigDialog : Form
         SelectDeviceByGuid(imp.DeviceGuid);
         // The imported axes are applied even when the device is absent, clamped to the eight axis
         // slots.
-        _axisX.SelectedIndex = Math.Clamp(imp.AxisX, 0, 7);
-        _axisY.SelectedIndex = Math.Clamp(imp.AxisY, 0, 7);
+        _axisX.SelectedIndex = Math.Clamp(imp.HorizAxisIndex, 0, 7);
+        _axisY.SelectedIndex = Math.Clamp(imp.VertAxisIndex, 0, 7);
         _reader.DeviceGuid = SelectedDeviceGuid;
-        var axn = TdcInput.AxisName(imp.AxisX) + " / " + TdcInput.AxisName(imp.AxisY);
+        var axn = TdcInput.AxisName(imp.HorizAxisIndex) + " / " + TdcInput.AxisName(imp.VertAxisIndex);
         // If the device is still not attached the selection does not change, and the label says so
         // instead of claiming a full import.
         _live.Text = SelectedDeviceGuid == imp.DeviceGuid ? "Imported: axes " + axn : "Imported axes " + axn + " — device not currently attached";

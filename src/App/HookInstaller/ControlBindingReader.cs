@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using DcsWebDatalink;
 
 namespace App.HookInstaller
 {
@@ -159,7 +160,7 @@ namespace App.HookInstaller
         /// both slew axes. When preferred devices are given, a match among them wins over file
         /// order. Returns null for an empty path, a missing folder or no match.
         /// </summary>
-        public static StickBinding? LoadTdcSlew(string savedGamesDir, IReadOnlyCollection<Guid> preferredDevices)
+        public static TdcBindingImport? LoadTdcSlew(string savedGamesDir, IReadOnlyCollection<Guid> preferredDevices)
         {
             if (string.IsNullOrEmpty(savedGamesDir))
             {
@@ -172,14 +173,14 @@ namespace App.HookInstaller
                 return null;
             }
 
-            var found = new List<StickBinding>();
+            var found = new List<TdcBindingImport>();
             foreach (string file in Directory.EnumerateFiles(directory, "*.diff.lua"))
             {
                 try
                 {
                     // Only the file name is passed for the device GUID. Read or parse failures
                     // skip just that file.
-                    StickBinding? binding = ParseTdcSlew(Path.GetFileName(file), File.ReadAllText(file));
+                    TdcBindingImport? binding = ParseTdcSlew(Path.GetFileName(file), File.ReadAllText(file));
                     if (binding.HasValue)
                     {
                         found.Add(binding.Value);
@@ -198,11 +199,11 @@ namespace App.HookInstaller
 
             if (preferredDevices != null && preferredDevices.Count > 0)
             {
-                foreach (StickBinding binding in found)
+                foreach (TdcBindingImport binding in found)
                 {
                     // The first found binding whose device is preferred wins. The order of
                     // preferredDevices does not rank them.
-                    if (preferredDevices.Contains(binding.GetDeviceGuid()))
+                    if (preferredDevices.Contains(binding.DeviceGuid))
                     {
                         return binding;
                     }
@@ -217,7 +218,7 @@ namespace App.HookInstaller
         /// <summary>
         /// Same as the overload above, with no device preference.
         /// </summary>
-        public static StickBinding? LoadTdcSlew(string savedGamesDir)
+        public static TdcBindingImport? LoadTdcSlew(string savedGamesDir)
         {
             return LoadTdcSlew(savedGamesDir, (IReadOnlyCollection<Guid>)null);
         }
@@ -226,7 +227,7 @@ namespace App.HookInstaller
         /// Returns null unless the file name holds a GUID and both slew axes are bound. If a
         /// command appears more than once, the last matching binding wins.
         /// </summary>
-        internal static StickBinding? ParseTdcSlew(string fileName, string content)
+        internal static TdcBindingImport? ParseTdcSlew(string fileName, string content)
         {
             Match guidMatch = DeviceGuidRegex.Match(fileName);
             if (!guidMatch.Success || !Guid.TryParse(guidMatch.Groups[1].Value, out Guid deviceGuid))
@@ -260,14 +261,14 @@ namespace App.HookInstaller
                 return null;
             }
 
-            return new StickBinding(deviceGuid, horizontalAxis.Value, verticalAxis.Value);
+            return new TdcBindingImport(deviceGuid, horizontalAxis.Value, verticalAxis.Value);
         }
 
         /// <summary>
         /// Same search and preference rules as LoadTdcSlew, applied to the three auto-acquisition
         /// switch positions.
         /// </summary>
-        public static AutoAcquisitionBinding? LoadAutoAcquisition(string savedGamesDir, IReadOnlyCollection<Guid> preferredDevices)
+        public static AutoAcqBindingImport? LoadAutoAcquisition(string savedGamesDir, IReadOnlyCollection<Guid> preferredDevices)
         {
             if (string.IsNullOrEmpty(savedGamesDir))
             {
@@ -280,12 +281,12 @@ namespace App.HookInstaller
                 return null;
             }
 
-            var found = new List<AutoAcquisitionBinding>();
+            var found = new List<AutoAcqBindingImport>();
             foreach (string file in Directory.EnumerateFiles(directory, "*.diff.lua"))
             {
                 try
                 {
-                    AutoAcquisitionBinding? binding = ParseAutoAcquisition(Path.GetFileName(file), File.ReadAllText(file));
+                    AutoAcqBindingImport? binding = ParseAutoAcquisition(Path.GetFileName(file), File.ReadAllText(file));
                     if (binding.HasValue)
                     {
                         found.Add(binding.Value);
@@ -304,9 +305,9 @@ namespace App.HookInstaller
 
             if (preferredDevices != null && preferredDevices.Count > 0)
             {
-                foreach (AutoAcquisitionBinding binding in found)
+                foreach (AutoAcqBindingImport binding in found)
                 {
-                    if (preferredDevices.Contains(binding.GetDeviceGuid()))
+                    if (preferredDevices.Contains(binding.DeviceGuid))
                     {
                         return binding;
                     }
@@ -316,7 +317,7 @@ namespace App.HookInstaller
             return found[0];
         }
 
-        public static AutoAcquisitionBinding? LoadAutoAcquisition(string savedGamesDir)
+        public static AutoAcqBindingImport? LoadAutoAcquisition(string savedGamesDir)
         {
             return LoadAutoAcquisition(savedGamesDir, (IReadOnlyCollection<Guid>)null);
         }
@@ -326,7 +327,7 @@ namespace App.HookInstaller
         /// below 1 or an unknown reformer are skipped. For each position the last valid binding
         /// wins.
         /// </summary>
-        internal static AutoAcquisitionBinding? ParseAutoAcquisition(string fileName, string content)
+        internal static AutoAcqBindingImport? ParseAutoAcquisition(string fileName, string content)
         {
             Match guidMatch = DeviceGuidRegex.Match(fileName);
             if (!guidMatch.Success || !Guid.TryParse(guidMatch.Groups[1].Value, out Guid deviceGuid))
@@ -375,7 +376,7 @@ namespace App.HookInstaller
                 return null;
             }
 
-            return new AutoAcquisitionBinding(
+            return new AutoAcqBindingImport(
                 deviceGuid,
                 forwardButton.Value,
                 aftButton.Value,
@@ -427,7 +428,7 @@ namespace App.HookInstaller
             {
                 foreach (HelmetVisorBinding binding in found)
                 {
-                    if (preferredDevices.Contains(binding.GetDeviceGuid()))
+                    if (preferredDevices.Contains(binding.DeviceGuid))
                     {
                         return binding;
                     }
@@ -511,7 +512,7 @@ namespace App.HookInstaller
             {
                 foreach (BoatSwitchBinding binding in found)
                 {
-                    if (preferredDevices.Contains(binding.GetDeviceGuid()))
+                    if (preferredDevices.Contains(binding.DeviceGuid))
                     {
                         return binding;
                     }
@@ -554,7 +555,7 @@ namespace App.HookInstaller
         /// <summary>
         /// Same search and preference rules as LoadTdcSlew, for the four TDC switch directions.
         /// </summary>
-        public static HatBinding? LoadTdcSwitch(string savedGamesDir, IReadOnlyCollection<Guid> preferredDevices)
+        public static ButtonBindingImport? LoadTdcSwitch(string savedGamesDir, IReadOnlyCollection<Guid> preferredDevices)
         {
             if (string.IsNullOrEmpty(savedGamesDir))
             {
@@ -567,12 +568,12 @@ namespace App.HookInstaller
                 return null;
             }
 
-            var found = new List<HatBinding>();
+            var found = new List<ButtonBindingImport>();
             foreach (string file in Directory.EnumerateFiles(directory, "*.diff.lua"))
             {
                 try
                 {
-                    HatBinding? binding = ParseTdcSwitch(Path.GetFileName(file), File.ReadAllText(file));
+                    ButtonBindingImport? binding = ParseTdcSwitch(Path.GetFileName(file), File.ReadAllText(file));
                     if (binding.HasValue)
                     {
                         found.Add(binding.Value);
@@ -591,9 +592,9 @@ namespace App.HookInstaller
 
             if (preferredDevices != null && preferredDevices.Count > 0)
             {
-                foreach (HatBinding binding in found)
+                foreach (ButtonBindingImport binding in found)
                 {
-                    if (preferredDevices.Contains(binding.GetDeviceGuid()))
+                    if (preferredDevices.Contains(binding.DeviceGuid))
                     {
                         return binding;
                     }
@@ -603,7 +604,7 @@ namespace App.HookInstaller
             return found[0];
         }
 
-        public static HatBinding? LoadTdcSwitch(string savedGamesDir)
+        public static ButtonBindingImport? LoadTdcSwitch(string savedGamesDir)
         {
             return LoadTdcSwitch(savedGamesDir, (IReadOnlyCollection<Guid>)null);
         }
@@ -613,7 +614,7 @@ namespace App.HookInstaller
         /// with "JOY_BTN" is accepted. All four directions are required, and the last binding per
         /// direction wins.
         /// </summary>
-        internal static HatBinding? ParseTdcSwitch(string fileName, string content)
+        internal static ButtonBindingImport? ParseTdcSwitch(string fileName, string content)
         {
             Match guidMatch = DeviceGuidRegex.Match(fileName);
             if (!guidMatch.Success || !Guid.TryParse(guidMatch.Groups[1].Value, out Guid deviceGuid))
@@ -651,7 +652,7 @@ namespace App.HookInstaller
                 return null;
             }
 
-            return new HatBinding(deviceGuid, up, down, left, right);
+            return new ButtonBindingImport(deviceGuid, up, down, left, right);
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ public sealed class DcsFolderDialog : Form
 
     private void OnConfirmClick(object? sender, EventArgs e)
     {
-        if (!GamePaths.A(SelectedFolder))
+        if (!GamePaths.IsDcsInstallRoot(SelectedFolder))
         {
             MessageBox.Show("That folder doesn't contain bin\\DCS.exe.\nBrowse to your DCS install folder.", "Modern F-15E", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             // The Confirm button's OK result would close the form. Setting None keeps it open so

@@ -102,7 +102,7 @@ public static class HookInstaller2
 
     public static bool PromptForSavedGamesFolder()
     {
-        using var form = new DcsServerFolderSelectionForm(GetCandidateSavedGamesFolders(), false);
+        using var form = new HookInstallForm(GetCandidateSavedGamesFolders(), false);
         if (form.ShowDialog() != DialogResult.OK || string.IsNullOrEmpty(form.SelectedFolder)) return false;
 
         SelectFolder(form.SelectedFolder);
@@ -111,7 +111,7 @@ public static class HookInstaller2
 
     public static void InstallWithPrompt()
     {
-        using var form = new DcsServerFolderSelectionForm(GetCandidateSavedGamesFolders(), false);
+        using var form = new HookInstallForm(GetCandidateSavedGamesFolders(), false);
         // Cancelling also writes the marker, so RefreshInstalledHooks will not later pick a folder
         // by itself against the user's choice.
         if (form.ShowDialog() != DialogResult.OK || form.SelectedFolder == null)
@@ -174,7 +174,7 @@ public static class HookInstaller2
         if (skipHash == settings.SkippedHookHash)
             return;
 
-        using var form = new DcsServerFolderSelectionForm(folders, true);
+        using var form = new HookInstallForm(folders, true);
         if (form.ShowDialog() == DialogResult.OK && form.SelectedFolder != null)
         {
             SelectFolder(form.SelectedFolder);
@@ -203,21 +203,21 @@ public static class HookInstaller2
     /// Folders with a dcs.log come first, newest log first; the rest follow,
     /// ordered by the last write time of their Logs folder or of the folder itself.
     /// </summary>
-    internal static List<string> SortFoldersByRecency(IReadOnlyList<FolderCandidate> candidates)
+    internal static List<string> SortFoldersByRecency(IReadOnlyList<DcsFolderProbe> candidates)
     {
         var withLog = candidates
-            .Where(c => c.DcsLogWriteTimeUtc.HasValue)
-            .OrderByDescending(c => c.DcsLogWriteTimeUtc!.Value)
-            .ThenBy(c => c.Path, StringComparer.Ordinal);
+            .Where(c => c.DcsLogUtc.HasValue)
+            .OrderByDescending(c => c.DcsLogUtc!.Value)
+            .ThenBy(c => c.Folder, StringComparer.Ordinal);
         var withoutLog = candidates
-            .Where(c => !c.DcsLogWriteTimeUtc.HasValue)
-            .OrderByDescending(c => c.LogsWriteTimeUtc ?? c.FolderWriteTimeUtc ?? DateTime.MinValue)
-            .ThenBy(c => c.Path, StringComparer.Ordinal);
+            .Where(c => !c.DcsLogUtc.HasValue)
+            .OrderByDescending(c => c.LogsDirUtc ?? c.FolderUtc ?? DateTime.MinValue)
+            .ThenBy(c => c.Folder, StringComparer.Ordinal);
 
-        return withLog.Concat(withoutLog).Select(c => c.Path).ToList();
+        return withLog.Concat(withoutLog).Select(c => c.Folder).ToList();
     }
 
-    internal static FolderCandidate GetFolderRecord(string folder)
+    internal static DcsFolderProbe GetFolderRecord(string folder)
     {
         DateTime? logTime = null;
         DateTime? logsTime = null;
@@ -234,7 +234,7 @@ public static class HookInstaller2
         }
         catch { }
 
-        return new FolderCandidate(folder, logTime, logsTime, folderTime);
+        return new DcsFolderProbe(folder, logTime, logsTime, folderTime);
     }
 
     internal static HookFolderStatus GetInstallStatus(string folder)
@@ -343,7 +343,7 @@ public static class HookInstaller2
                 // Only the loader block for the current export file is removed. The rest of
                 // Export.lua stays as it is, and the file is rewritten only when its content
                 // changed.
-                string cleaned = DcsControls.ExportLuaEditor.RemoveLoaderBlock(content, ExportFileName);
+                string cleaned = DcsWebDatalink.UninstallCleanup.StripLinesWithMarker(content, ExportFileName);
                 if (cleaned != content)
                     File.WriteAllText(exportLua, cleaned);
             }
@@ -378,7 +378,7 @@ public static class HookInstaller2
             if (File.Exists(exportLua))
             {
                 string content = File.ReadAllText(exportLua);
-                string cleaned = DcsControls.ExportLuaEditor.RemoveReferences(content, LegacyExportFileName);
+                string cleaned = DcsWebDatalink.UninstallCleanup.StripLinesWithMarker(content, LegacyExportFileName);
                 if (cleaned != content)
                     File.WriteAllText(exportLua, cleaned);
             }
@@ -401,7 +401,7 @@ public static class HookInstaller2
             string content = File.ReadAllText(exportLua);
             if (content.Contains(ExportFileName))
             {
-                string cleaned = DcsControls.ExportLuaEditor.RemoveReferences(content, ExportFileName);
+                string cleaned = DcsWebDatalink.UninstallCleanup.StripLinesWithMarker(content, ExportFileName);
                 // Writes the loader as the first line and drops other mentions of the export file,
                 // so Export.lua always ends up with exactly one loader line at its top and no bare
                 // reference to the script that HasStrayExportReference would flag.

@@ -87,7 +87,7 @@ internal static class Startup
         // This is read before GetVersionNotice overwrites LastRunVersion. Moving it later would
         // make firstRun always false.
         bool firstRun = VersionRules.IsMissing(settings.LastRunVersion);
-        if (HookInstaller2.IsMarkerMissing())
+        if (HookInstaller2.IsMarkerMissing)
         {
             HookInstaller2.InstallWithPrompt();
         }
@@ -146,10 +146,10 @@ internal static class Startup
                 {
                     settings.TdcDeviceGuid = hat.DeviceGuid.ToString();
                     settings.TdcButtonMode = true;
-                    settings.TdcBtnUp = hat.BtnUp;
-                    settings.TdcBtnDown = hat.BtnDown;
-                    settings.TdcBtnLeft = hat.BtnLeft;
-                    settings.TdcBtnRight = hat.BtnRight;
+                    settings.TdcBtnUp = hat.Up;
+                    settings.TdcBtnDown = hat.Down;
+                    settings.TdcBtnLeft = hat.Left;
+                    settings.TdcBtnRight = hat.Right;
                     settings.Save();
                 }
                 else
@@ -158,10 +158,10 @@ internal static class Startup
                     if (keyboardSwitch is { } keys)
                     {
                         settings.TdcKeyboardMode = true;
-                        settings.TdcKeyUp = DeviceService.ToRuntimeKeyCode(keys.KeyUp);
-                        settings.TdcKeyDown = DeviceService.ToRuntimeKeyCode(keys.KeyDown);
-                        settings.TdcKeyLeft = DeviceService.ToRuntimeKeyCode(keys.KeyLeft);
-                        settings.TdcKeyRight = DeviceService.ToRuntimeKeyCode(keys.KeyRight);
+                        settings.TdcKeyUp = DeviceService.DikToVk(keys.Up);
+                        settings.TdcKeyDown = DeviceService.DikToVk(keys.Down);
+                        settings.TdcKeyLeft = DeviceService.DikToVk(keys.Left);
+                        settings.TdcKeyRight = DeviceService.DikToVk(keys.Right);
                         settings.Save();
                     }
                 }
@@ -187,9 +187,9 @@ internal static class Startup
                 settings.ZoomAftButton = zoom.AftButton;
                 settings.ZoomPressButton = zoom.PressButton;
                 // -1 is stored when the binding has no modifier button.
-                settings.ZoomFwdModButton = zoom.FwdModifiers.HkodAbs ?? -1;
-                settings.ZoomAftModButton = zoom.AftModifiers.HkodAbs ?? -1;
-                settings.ZoomPressModButton = zoom.PressModifiers.HkodAbs ?? -1;
+                settings.ZoomFwdModButton = zoom.FwdModifiers.Modifier ?? -1;
+                settings.ZoomAftModButton = zoom.AftModifiers.Modifier ?? -1;
+                settings.ZoomPressModButton = zoom.PressModifiers.Modifier ?? -1;
                 settings.Save();
             }
         }
@@ -202,8 +202,8 @@ internal static class Startup
             if (visorBinding is { } visor)
             {
                 settings.VisorDeviceGuid = visor.DeviceGuid.ToString();
-                settings.VisorButton = visor.ButtonId;
-                settings.VisorModButton = visor.Modifiers.HkodAbs ?? -1;
+                settings.VisorButton = visor.Button;
+                settings.VisorModButton = visor.Modifiers.Modifier ?? -1;
                 settings.Save();
             }
         }
@@ -216,8 +216,8 @@ internal static class Startup
             if (boatBinding is { } undesig)
             {
                 settings.UndesigDeviceGuid = undesig.DeviceGuid.ToString();
-                settings.UndesigButton = undesig.ButtonId;
-                settings.UndesigModButton = undesig.Modifiers.HkodAbs ?? -1;
+                settings.UndesigButton = undesig.Button;
+                settings.UndesigModButton = undesig.Modifiers.Modifier ?? -1;
                 settings.Save();
             }
         }
@@ -408,14 +408,14 @@ internal static class Startup
 
 
     /// <summary>
-    /// Returns 1 for an invalid folder or when the validator reports any entries as not found.
+    /// Returns 1 for an invalid folder or when the validator reports any errors.
     /// </summary>
     private static int RemoveOverlay(string gameFolder)
     {
         if (!GamePaths.IsDcsInstallRoot(gameFolder))
             return 1;
         var result = Validator.Validate(gameFolder);
-        return result.NotFound.Count == 0 ? 0 : 1;
+        return result.Errors.Count == 0 ? 0 : 1;
     }
 
 

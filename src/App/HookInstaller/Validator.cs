@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DcsControls;
+using DcsWebDatalink;
 
 namespace App.HookInstaller;
 
@@ -8,7 +9,7 @@ public static class Validator
 {
     /// <summary>
     /// Removes all mods for joystick and script modification.
-    /// Reports whether a backup was restored, along with any errors collected.
+    /// Reports whether a deployed file had no backup to restore, along with any errors collected.
     /// </summary>
     public static ValidationResult Validate(string mpath)
     {
@@ -18,7 +19,7 @@ public static class Validator
         // Try backup restore for joystick.lua and lomac.lua
         try
         {
-            removedFromBackup = Backup.TryRestore(mpath);
+            removedFromBackup = SaPageInstaller.Restore(mpath);
         }
         catch (Exception ex)
         {

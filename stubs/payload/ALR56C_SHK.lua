@@ -1,0 +1,1 @@
+-- placeholder SA page script (ALR56C_SHK.lua): the real script is built elsewhere
