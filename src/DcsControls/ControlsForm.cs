@@ -291,7 +291,9 @@ public sealed class ControlsForm : Form
         // While loading is true the device lists are empty. content stays hidden and the overlay
         // is shown until OnDevicesLoaded runs.
         loading = true;
-        Task.Run(LoadDevicesInBackground);
+        // Started on Load, once the handle exists, so the finished list can always be marshalled
+        // back.
+        Load += (_, _) => Task.Run(LoadDevicesInBackground);
     }
 
     /// <summary>Populate all the controls once the device list has finished enumerating.</summary>
@@ -898,10 +900,10 @@ public sealed class ControlsForm : Form
 
         if (ControlBindingReader.LoadKeyboardTdcSwitch(settings.DcsSavedGamesFolder) is { } kb)
         {
-            // The simulator stores keyboard binds as DirectInput scan codes, but capture and
+            // The simulator stores keyboard binds as DCS key names ("Num8", "A"), but capture and
             // matching here use Windows virtual keys. They are converted before being stored,
             // while the message shows the raw imported values.
-            keyUp = DeviceService.DikToVk(kb.Up); keyDown = DeviceService.DikToVk(kb.Down); keyLeft = DeviceService.DikToVk(kb.Left); keyRight = DeviceService.DikToVk(kb.Right);   // DirectInput DIK -> VK
+            keyUp = DeviceService.DikToVk(kb.Up); keyDown = DeviceService.DikToVk(kb.Down); keyLeft = DeviceService.DikToVk(kb.Left); keyRight = DeviceService.DikToVk(kb.Right);   // DCS key name -> VK
             deviceCombo.SelectedIndex = 0;   // keyboard
             UpdateKeyButtons();
             return $"TDC slew — keyboard {kb.Up} / {kb.Down} / {kb.Left} / {kb.Right} " +
@@ -1142,9 +1144,8 @@ public sealed class ControlsForm : Form
         try
         {
             // The results are marshalled back with BeginInvoke because enumeration runs on a pool
-            // thread and every combo and list here belongs to the UI thread. When the handle does
-            // not exist yet or the form is already disposed, the list is dropped and loading stays
-            // true.
+            // thread and every combo and list here belongs to the UI thread. When the form is
+            // already closed, the list is dropped.
             if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => OnDevicesLoaded(found)));
         }
         catch { }

@@ -34,7 +34,7 @@ public sealed class DeviceBindingRow
     private bool[]? buttonsHeld;
     private int povAtStart = -1;
     private readonly DeviceService captureDevice = new();
-    private Guid captureGuid;                         // device the running capture reads; empty for the keyboard
+    private Guid captureGuid;                         // device the running capture reads
 
     public DeviceBindingRow(string title, string name, bool allowKeyboard)
     {
@@ -166,7 +166,6 @@ public sealed class DeviceBindingRow
 
     private void BeginCapture()
     {
-        captureGuid = Guid.Empty;
         if (IsKeyboardSelected)
         {
             // Keys already down when the click arrives cannot become the bind.

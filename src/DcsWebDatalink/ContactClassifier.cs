@@ -15,18 +15,8 @@ public sealed class ContactClassifier
     /// <summary>DCS type names of the early-warning aircraft whose radar range follows altitude.</summary>
     private static readonly string[] AirborneRadarTypes = ["E-3A", "E-2C", "A-50", "KJ-2000"];
 
-    /// <summary>
-    /// Written by the telemetry thread and read by others; each snapshot is replaced whole, never
-    /// changed in place.
-    /// </summary>
-    private volatile ContactState? latestState;
-
-    /// <summary>The latest telemetry snapshot; null before the first line and after DCS disconnects.</summary>
-    public ContactState? LatestState
-    {
-        get => latestState;
-        set => latestState = value;
-    }
+    /// <summary>The latest telemetry snapshot, replaced whole; null before the first line and after DCS disconnects.</summary>
+    public ContactState? LatestState { get; set; }
 
     /// <summary>HMD VR symbol size (the settings form's Reset value is 0.40).</summary>
     public float HmdVrSize { get; set; } = 0.40f;
@@ -48,18 +38,16 @@ public sealed class ContactClassifier
     /// </summary>
     public static ContactClass Classify(ContactDto contact)
     {
-        var levels = ParseLevels(contact.TypeKey);
-        if (levels.Length == 0) return ContactClass.Other;
-        var name = contact.Name ?? "";
+        var levels = (contact.TypeKey ?? "").Split(',');
         switch (levels[0])
         {
-            case 3: return ContactClass.Ship;
-            case 2: return ContactClass.Ewr;
-            case 1:
+            case "3": return ContactClass.Ship;
+            case "2": return ContactClass.Ewr;
+            case "1":
+                var name = contact.Name ?? "";
                 if (name.Contains("AWACS", StringComparison.OrdinalIgnoreCase)) return ContactClass.Awacs;
-                foreach (var type in AirborneRadarTypes)
-                    if (string.Equals(name, type, StringComparison.OrdinalIgnoreCase)) return ContactClass.AirborneRadar;
-                return levels.Length > 1 && levels[1] == 1 ? ContactClass.Fighter : ContactClass.Other;
+                if (AirborneRadarTypes.Contains(name, StringComparer.OrdinalIgnoreCase)) return ContactClass.AirborneRadar;
+                return levels.Length > 1 && levels[1] == "1" ? ContactClass.Fighter : ContactClass.Other;
             default:
                 return ContactClass.Other;
         }
@@ -69,28 +57,5 @@ public sealed class ContactClassifier
     /// Bearing of a DCS map offset (x north, z east) in degrees clockwise from north, in [0, 360).
     /// </summary>
     public static double BearingFromOffset(double x, double z)
-    {
-        double deg = Math.Atan2(z, x) * 180.0 / Math.PI;
-        if (deg < 0) deg += 360.0;
-        // A tiny negative angle rounds up to exactly 360 after the addition.
-        return deg >= 360.0 ? 0.0 : deg;
-    }
-
-    /// <summary>
-    /// The leading integer levels of "l1,l2,l3,l4"; parsing stops at the first level that is not
-    /// a number, so a null or malformed key gives an empty array.
-    /// </summary>
-    private static int[] ParseLevels(string? typeKey)
-    {
-        if (string.IsNullOrEmpty(typeKey)) return [];
-        var parts = typeKey!.Split(',');
-        var levels = new List<int>(parts.Length);
-        foreach (var part in parts)
-        {
-            if (!int.TryParse(part.Trim(), System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out var level)) break;
-            levels.Add(level);
-        }
-        return levels.ToArray();
-    }
+        => (Math.Atan2(z, x) * 180.0 / Math.PI + 360.0) % 360.0;
 }

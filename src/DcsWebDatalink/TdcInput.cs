@@ -236,7 +236,10 @@ public sealed class TdcInput : IDisposable
     public void Dispose()
     {
         DisposeDevice();
-        _win?.DestroyHandle(); _win = null;
+        // Mono's X11 driver destroys only windows owned by a Control and throws
+        // InvalidCastException for this bare NativeWindow; there the unmapped window stays until exit.
+        try { _win?.DestroyHandle(); } catch (InvalidCastException) { }
+        _win = null;
     }
 
     /// <summary>Minimal window so DirectInput has a hwnd for non-exclusive bg mode.</summary>

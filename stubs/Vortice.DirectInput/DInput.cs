@@ -1,5 +1,5 @@
 // Stand-in for the DirectInput device API (Vortice.DirectInput) used by the app here on Linux:
-// the entry point, the DirectInput object and the enums and records the app passes or reads.
+// the entry point, the DirectInput object and the enums and small types the app passes or reads.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

@@ -39,7 +39,10 @@ public sealed class IDirectInputDevice8 : IDisposable
     {
         var list = new List<DeviceObjectInstance>();
         if ((flags & DeviceObjectTypeFlags.Axis) != 0)
-            for (int i = 0; i < Current().Axes.Length; i++) list.Add(new DeviceObjectInstance(i));
+        {
+            int count = Current().Axes.Length;
+            for (int i = 0; i < count; i++) list.Add(new DeviceObjectInstance(i));
+        }
         return list;
     }
 

@@ -6,16 +6,9 @@
 #   scenario defaults to scenario.lua beside this script, seconds to 60.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-if [ -z "$1" ]; then
-  echo "usage: $0 <Saved Games DCS folder> [scenario.lua] [seconds]" >&2
-  exit 2
-fi
-lua=$(command -v lua5.1) || { echo "lua5.1 missing: apt-get install -y lua5.1 lua-socket" >&2; exit 1; }
 bindir="${TMPDIR:-/tmp}/dcs-standin"
 mkdir -p "$bindir"
 # A copy, not a symlink: Mono names a process after /proc/PID/exe, which resolves symlinks.
-if ! cmp -s "$lua" "$bindir/DCS"; then
-  cp "$lua" "$bindir/DCS.$$"
-  mv -f "$bindir/DCS.$$" "$bindir/DCS"
-fi
-exec "$bindir/DCS" "$here/dcs.lua" "$1" "${2:-$here/scenario.lua}" "${3:-60}"
+cmp -s /usr/bin/lua5.1 "$bindir/DCS" || cp /usr/bin/lua5.1 "$bindir/DCS"
+exec "$bindir/DCS" "$here/dcs.lua" "${1:?usage: run.sh <Saved Games DCS folder> [scenario.lua] [seconds]}" \
+  "${2:-$here/scenario.lua}" "${3:-60}"

@@ -54,7 +54,7 @@ public sealed class DcsFolderDialog : Form
                 Location = new Point(16, 120),
                 Size = new Size(520, 20)
             });
-        Controls.Add(confirmButton = new Button { Text = "Confirm", Location = new Point(328, 164), Size = new Size(100, 28), DialogResult = DialogResult.OK });
+        Controls.Add(confirmButton = new Button { Text = "Confirm", Location = new Point(328, 164), Size = new Size(100, 28) });
         confirmButton.Click += OnConfirmClick;
         Controls.Add(skipButton = new Button { Text = "Skip", Location = new Point(436, 164), Size = new Size(96, 28), DialogResult = DialogResult.Cancel });
         // Enter runs the same check as clicking Confirm, and Esc closes as Skip with Cancel.
@@ -83,9 +83,10 @@ public sealed class DcsFolderDialog : Form
         if (!GamePaths.IsDcsInstallRoot(SelectedFolder))
         {
             MessageBox.Show("That folder doesn't contain bin\\DCS.exe.\nBrowse to your DCS install folder.", "Modern F-15E", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-            // The Confirm button's OK result would close the form. Setting None keeps it open so
-            // the user can correct the folder.
-            DialogResult = DialogResult.None;
+            // Only a valid folder sets the OK result that closes the form (Mono closes a modal form
+            // as soon as its result is set), so the form stays open for the user to correct it.
+            return;
         }
+        DialogResult = DialogResult.OK;
     }
 }

@@ -17,7 +17,7 @@ namespace App.HookInstaller
       // window.
       if (totalSeconds < 0.0)
         totalSeconds = 0.0;
-      return !wantsSupercruise ? totalSeconds <= ShortStaleSeconds : totalSeconds <= LongStaleSeconds;
+      return !wantsSupercruise ? totalSeconds > ShortStaleSeconds : totalSeconds > LongStaleSeconds;
     }
   }
 }
