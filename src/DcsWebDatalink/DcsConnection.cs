@@ -110,7 +110,7 @@ public sealed class DcsConnection : IDisposable
     }
 
     /// <summary>
-    /// Converts one line of GAPS.md section 7; null when it is not a JSON object. Altitude metres
+    /// Converts one export.lua line; null when it is not a JSON object. Altitude metres
     /// become feet, heading radians degrees in [0, 360). SideCode is relative to the ownship's
     /// coalition (blue when there is no ownship or it is neutral): the same 1, the other of red and
     /// blue 2, neutral 0.
