@@ -55,6 +55,8 @@ public class ControlsTests
             closer.Tick += (_, _) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Import from DCS bindings")?.Close();
             closer.Start();
             typeof(ControlsForm).GetMethod("ImportFromDcs", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);
+            // The live view has polled the imported device by now; closing stops it and disposes it.
+            form.Close();
         }
         finally { Environment.SetEnvironmentVariable("DINPUT_DEVICES", null); }
 
