@@ -90,6 +90,7 @@ internal static class Startup
         if (HookInstaller2.IsMarkerMissing)
         {
             HookInstaller2.InstallWithPrompt();
+            settings = AppSettings.Load();
         }
         else
         {
