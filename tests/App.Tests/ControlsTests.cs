@@ -89,11 +89,7 @@ public class ControlsTests
             VisorDeviceGuid = Throttle.ToString(), VisorButton = 3,
         }));
 
-        // The program's own output folder holds the win32 stand-ins beside App.exe:
-        // tests/App.Tests/bin/<config>/net48 → src/bin/<config>/net48.
-        var testOut = Path.GetDirectoryName(new Uri(typeof(ControlsTests).Assembly.CodeBase).LocalPath)!;
-        var exe = Path.Combine(testOut, "..", "..", "..", "..", "..", "src", "bin", Path.GetFileName(Path.GetDirectoryName(testOut))!, "net48", "App.exe");
-        var start = new ProcessStartInfo("mono", $"\"{Path.GetFullPath(exe)}\"") { UseShellExecute = false };
+        var start = new ProcessStartInfo("mono", $"\"{TestEnvironment.ProgramExe}\"") { UseShellExecute = false };
         start.EnvironmentVariables["HOME"] = home;
         start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
         start.EnvironmentVariables["DINPUT_DEVICES"] = DeviceFile("-1", Stick);
@@ -113,6 +109,26 @@ public class ControlsTests
 
         Assert.Equal((true, "", 104, 98, 100, 102), (s!.TdcKeyboardMode, s.TdcDeviceGuid, s.TdcKeyUp, s.TdcKeyDown, s.TdcKeyLeft, s.TdcKeyRight));
         Assert.Equal(("", -1), (s.VisorDeviceGuid, s.VisorButton));
+    }
+
+    // The TDC dialog, which the program never opens: OK saves the device and axes chosen in it.
+    [Fact]
+    public void TdcConfigDialogOkSavesTheChosenDeviceAndAxes()
+    {
+        Environment.SetEnvironmentVariable("DINPUT_DEVICES", DeviceFile("-1", Throttle, Stick));
+        try
+        {
+            using var dialog = new TdcConfigDialog(new AppSettings());
+            dialog.Show();
+            // The device combo comes first, then axis X and axis Y.
+            var combos = dialog.Controls.OfType<ComboBox>().ToList();
+            (combos[0].SelectedIndex, combos[1].SelectedIndex, combos[2].SelectedIndex) = (1, 3, 5);
+            dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+        }
+        finally { Environment.SetEnvironmentVariable("DINPUT_DEVICES", null); }
+
+        var s = AppSettings.Load();
+        Assert.Equal((Stick.ToString(), 3, 5), (s.TdcDeviceGuid, s.TdcAxisX, s.TdcAxisY));
     }
 
     [Fact]

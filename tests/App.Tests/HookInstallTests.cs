@@ -23,4 +23,13 @@ public class HookInstallTests
         Assert.Contains("dofile('Other.lua')", lines);
         Assert.Equal(HookFolderStatus.Current, HookInstaller2.GetInstallStatus(folder));
     }
+
+    // The folder prompt, which the program never opens: one candidate fills the box, several preselect the first.
+    [Fact]
+    public void HookInstallDialogOffersTheCandidates()
+    {
+        using var one = new DcsWebDatalink.HookInstallDialog(new List<string> { "/sg/DCS" });
+        using var several = new DcsWebDatalink.HookInstallDialog(new List<string> { "/sg/DCS.openbeta", "/sg/DCS" });
+        Assert.Equal(("/sg/DCS", "/sg/DCS.openbeta"), (one.SelectedFolder, several.SelectedFolder));
+    }
 }

@@ -95,6 +95,7 @@ public class OverlayDeployTests
         }
         Write(home, ".config/DcsWebDatalink/settings.json", JsonSerializer.Serialize(
             new AppSettings { DcsGameFolder = dcs, DcsSavedGamesFolder = folders[0], EnableVrSupport = true }));
+        Write(home, ".config/DcsWebDatalink/hook-installed", "");
         var vrDll = Path.Combine(home, ".config/DcsWebDatalink/vr/vr.dll");
         Assert.Equal(0, RunApp(home, "--deploy-overlay", dcs));
         Assert.True(File.Exists(vrDll));
@@ -103,6 +104,11 @@ public class OverlayDeployTests
         Assert.All(folders, f => Assert.Equal(new[] { "Scripts/Export.lua=dofile('Tacview.lua')\n" }, Files(f)));
         Assert.Equal(before, Files(dcs));
         Assert.False(File.Exists(vrDll));
+        Assert.False(File.Exists(Path.Combine(home, ".config/DcsWebDatalink/hook-installed")));
+
+        // A later install puts the hook back.
+        Assert.Equal(0, RunApp(home, "--veloapp-install", "1.0.0"));
+        Assert.Contains(folders, f => File.Exists(Path.Combine(f, "Scripts/Hooks", HookInstaller2.HookScriptName)));
     }
 
     [Fact]

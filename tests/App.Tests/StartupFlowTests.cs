@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 using System.Windows.Forms;
 using App.HookInstaller;
 using DcsWebDatalink;
@@ -60,6 +61,47 @@ public class StartupFlowTests
         Assert.Equal(HookFolderStatus.Current, HookInstaller2.GetInstallStatus(release));
         Assert.False(Directory.Exists(Path.Combine(dcs, "Scripts")));
         Assert.False(File.Exists(Marker(home)));
+    }
+
+    // J7: a later start refreshes the saved folder's hook silently and keeps that folder saved
+    // while a newer folder without the hook exists.
+    [Fact]
+    public void LaterStartKeepsTheSavedFolderThatHoldsTheHook()
+    {
+        var home = TestEnvironment.NewFolder();
+        var dcs = SavedGames(home, "DCS", logHoursAgo: 5);
+        var openBeta = SavedGames(home, "DCS.openbeta", logHoursAgo: 1);
+        HookInstaller2.InstallHookFiles(dcs);
+        var settingsFile = Path.Combine(home, ".config", "DcsWebDatalink", "settings.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(settingsFile)!);
+        File.WriteAllText(Marker(home), "");
+        File.WriteAllText(settingsFile, JsonSerializer.Serialize(
+            new AppSettings { AcceptedTermsVersion = "2026-07", LastRunVersion = "1.0.0", DcsSavedGamesFolder = dcs }));
+
+        // Nothing to detect, so nothing saves after the refresh; the telemetry port opens with the tray.
+        TelemetryTests.WaitUntilFree(31488);
+        var start = new ProcessStartInfo("mono", $"\"{TestEnvironment.ProgramExe}\"") { UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = home;
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
+        var up = false;
+        using (var app = Process.Start(start)!)
+        {
+            try
+            {
+                for (var i = 0; i < 240 && !(up = IsListening(31488)); i++) Thread.Sleep(250);
+            }
+            finally { app.Kill(); app.WaitForExit(); }
+        }
+
+        Assert.True(up);
+        Assert.Equal(dcs, JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(settingsFile))!.DcsSavedGamesFolder);
+        Assert.False(Directory.Exists(Path.Combine(openBeta, "Scripts")));
+    }
+
+    private static bool IsListening(int port)
+    {
+        try { using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port); return true; }
+        catch (System.Net.Sockets.SocketException) { return false; }
     }
 
     // J5: an update once seen keeps gating while the check is offline.

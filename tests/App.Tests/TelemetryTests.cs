@@ -252,7 +252,7 @@ public class TelemetryTests
         return connection;
     }
 
-    static void WaitUntilFree(int port)
+    internal static void WaitUntilFree(int port)
     {
         for (var until = DateTime.UtcNow.AddSeconds(60); ; Thread.Sleep(250))
         {

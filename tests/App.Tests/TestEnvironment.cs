@@ -17,6 +17,19 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
     }
 
+    /// <summary>
+    /// App.exe in the program's own output folder, which holds the win32 stand-ins beside it:
+    /// tests/App.Tests/bin/&lt;config&gt;/net48 → src/bin/&lt;config&gt;/net48.
+    /// </summary>
+    public static string ProgramExe
+    {
+        get
+        {
+            var testOut = Path.GetDirectoryName(new Uri(typeof(TestEnvironment).Assembly.CodeBase).LocalPath)!;
+            return Path.GetFullPath(Path.Combine(testOut, "..", "..", "..", "..", "..", "src", "bin", Path.GetFileName(Path.GetDirectoryName(testOut))!, "net48", "App.exe"));
+        }
+    }
+
     /// <summary>A new empty folder under the temp HOME.</summary>
     public static string NewFolder()
     {

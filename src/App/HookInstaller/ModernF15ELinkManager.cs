@@ -114,7 +114,7 @@ public static class HookInstaller2
         using var form = new HookInstallForm(GetCandidateSavedGamesFolders(), false);
         // Cancelling also writes the marker, so RefreshInstalledHooks will not later pick a folder
         // by itself against the user's choice.
-        if (form.ShowDialog() != DialogResult.OK || form.SelectedFolder == null)
+        if (form.ShowDialog() != DialogResult.OK || string.IsNullOrEmpty(form.SelectedFolder))
         {
             MarkAsInstalled();
             return;
@@ -155,7 +155,7 @@ public static class HookInstaller2
         // installed folder only when the refresh finds at least one installed folder.
         if (knownInstalled || folders.Any(HasHookFile))
         {
-            FilterInstallableFolders(folders);
+            folders = FilterInstallableFolders(folders);
             if (folders.Count > 0
                 && !string.Equals(settings.DcsSavedGamesFolder, folders[0], StringComparison.OrdinalIgnoreCase))
             {
@@ -175,7 +175,7 @@ public static class HookInstaller2
             return;
 
         using var form = new HookInstallForm(folders, true);
-        if (form.ShowDialog() == DialogResult.OK && form.SelectedFolder != null)
+        if (form.ShowDialog() == DialogResult.OK && !string.IsNullOrEmpty(form.SelectedFolder))
         {
             SelectFolder(form.SelectedFolder);
             return;

@@ -17,5 +17,6 @@ public static class StartupMaintenance
         }
         catch { }
         try { VrSupport.EnsureDeployedAndVerify(false); } catch { }
+        try { File.Delete(HookInstaller2.InstalledMarkerPath); } catch { }
     }
 }
