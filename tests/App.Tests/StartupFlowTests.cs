@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Windows.Forms;
 using App.HookInstaller;
@@ -100,8 +101,8 @@ public class StartupFlowTests
 
     private static bool IsListening(int port)
     {
-        try { using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port); return true; }
-        catch (System.Net.Sockets.SocketException) { return false; }
+        try { using var client = new TcpClient("127.0.0.1", port); return true; }
+        catch (SocketException) { return false; }
     }
 
     // J5: an update once seen keeps gating while the check is offline.
