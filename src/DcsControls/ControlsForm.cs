@@ -88,6 +88,7 @@ public sealed class ControlsForm : Form
     private int shotPovAtStart = -1;
 
     private readonly DeviceService slewDevice = new();
+    private Guid absentSlewGuid;                      // wanted slew device that is not attached; kept for saving
     private List<DeviceInfo> devices = new();
     private readonly ProgressBar loadingBar = new() { Style = ProgressBarStyle.Marquee, Width = 320, Height = 16 };
     private readonly Label loadingLabel = new() { AutoSize = false, Width = 320, TextAlign = ContentAlignment.MiddleCenter, ForeColor = Color.DimGray, Text = "Loading devices — reading your joysticks…" };
@@ -242,6 +243,8 @@ public sealed class ControlsForm : Form
         content.Controls.Add(okButton); content.Controls.Add(cancelButton);
         AcceptButton = okButton; CancelButton = cancelButton;
 
+        // Picking an entry by hand replaces a wanted device that is not attached.
+        deviceCombo.SelectionChangeCommitted += (_, _) => absentSlewGuid = Guid.Empty;
         deviceCombo.SelectedIndexChanged += (_, _) =>
         {
             ApplyModeVisibility();
@@ -370,8 +373,11 @@ public sealed class ControlsForm : Form
 
     private void RescanDevices()
     {
+        // Refilling puts the slew combo back on Keyboard, so its device is wanted again.
+        var slew = WantedSlewGuid;
         devices = DeviceService.EnumerateDevices();
         RefreshDeviceCombos();
+        if (slew != Guid.Empty) SelectSlewDevice(slew);
     }
 
     private Guid SelectedCenterGuid
@@ -633,7 +639,7 @@ public sealed class ControlsForm : Form
         if (--shotCaptureTicks < 0) EndShotCapture();
     }
 
-    private bool IsKeyboardSelected => deviceCombo.SelectedIndex == 0;
+    private bool IsKeyboardSelected => deviceCombo.SelectedIndex == 0 && absentSlewGuid == Guid.Empty;
 
     private Guid SelectedSlewGuid
     {
@@ -646,10 +652,17 @@ public sealed class ControlsForm : Form
         }
     }
 
+    /// <summary>The slew device to keep: one that is wanted but not attached, else the selection.</summary>
+    private Guid WantedSlewGuid => absentSlewGuid != Guid.Empty ? absentSlewGuid : SelectedSlewGuid;
+
     private void SelectSlewDevice(Guid want)
     {
         var i = devices.FindIndex(d => d.InstanceGuid == want);
         if (i >= 0) deviceCombo.SelectedIndex = i + 1;
+        // The combo cannot show a device that is not attached; it is kept so saving does not
+        // erase it or switch the slew to the keyboard.
+        absentSlewGuid = i < 0 ? want : Guid.Empty;
+        ApplyModeVisibility();
     }
 
     private void ApplyModeVisibility()
@@ -757,7 +770,7 @@ public sealed class ControlsForm : Form
     {
         // Guid.Empty (keyboard or no selection) is stored as an empty string, not as the all-zero
         // GUID text.
-        settings.TdcDeviceGuid = SelectedSlewGuid == Guid.Empty ? "" : SelectedSlewGuid.ToString();
+        settings.TdcDeviceGuid = WantedSlewGuid == Guid.Empty ? "" : WantedSlewGuid.ToString();
         // The unselected fallbacks are axis 0 for X and axis 1 for Y.
         settings.TdcAxisX = axisXCombo.SelectedIndex < 0 ? 0 : axisXCombo.SelectedIndex;
         settings.TdcAxisY = axisYCombo.SelectedIndex < 0 ? 1 : axisYCombo.SelectedIndex;
@@ -876,7 +889,7 @@ public sealed class ControlsForm : Form
 
             var u = DeviceService.AxisName(axes.AxisX) + " / " + DeviceService.AxisName(axes.AxisY);
             // The comparison checks whether the imported device really became the selection,
-            // because SelectSlewDevice does nothing when the GUID is not found.
+            // because SelectSlewDevice leaves the combo as it is when the GUID is not found.
             statusLabel.Text = SelectedSlewGuid == axes.DeviceGuid
                 ? "Imported: axes " + u
                 : "Imported axes " + u + " — device not currently attached";
@@ -904,7 +917,9 @@ public sealed class ControlsForm : Form
             // matching here use Windows virtual keys. They are converted before being stored,
             // while the message shows the raw imported values.
             keyUp = DeviceService.DikToVk(kb.Up); keyDown = DeviceService.DikToVk(kb.Down); keyLeft = DeviceService.DikToVk(kb.Left); keyRight = DeviceService.DikToVk(kb.Right);   // DCS key name -> VK
+            absentSlewGuid = Guid.Empty;
             deviceCombo.SelectedIndex = 0;   // keyboard
+            ApplyModeVisibility();
             UpdateKeyButtons();
             return $"TDC slew — keyboard {kb.Up} / {kb.Down} / {kb.Left} / {kb.Right} " +
                    "(only while DCS is the active window)";
@@ -1029,11 +1044,12 @@ public sealed class ControlsForm : Form
                     detectButton.Enabled = true;
                 }
             }
-            statusLabel.Text = "Button test: press any joystick button";
+            // An import result stays on show until a button is pressed.
+            if (!statusLabel.Text.StartsWith("Imported")) statusLabel.Text = "Button test: press any joystick button";
             for (var i = 0; i < btns.Length; i++)
                 if (btns[i]) { statusLabel.Text = $"Pressed: Button {i + 1}"; break; }
         }
-        else
+        else if (!statusLabel.Text.StartsWith("Imported"))
         {
             statusLabel.Text = "Button test: press any joystick button";
         }

@@ -81,13 +81,14 @@ public static class HookInstaller
     private static bool ExportEntryStale(string savedGamesFolder)
     {
         string exportLua = Path.Combine(savedGamesFolder, "Scripts", "Export.lua");
-        // No Export.lua at all is not reported as stale; a later deploy creates it.
-        if (!File.Exists(exportLua)) return false;
+        // No Export.lua at all is stale too: nothing loads the export script until a deploy creates it.
+        if (!File.Exists(exportLua)) return true;
         try
         {
             string content = File.ReadAllText(exportLua);
-            // An entry that names us but is not the current line is stale; our own clean entry is not.
-            return content.Contains(ExportLuaMarker) && !content.Contains(ExportLuaEntry);
+            // Without the current line, whether another entry names us or none does, the export
+            // script is not loaded; our own clean entry is not stale.
+            return !content.Contains(ExportLuaEntry);
         }
         catch { return false; }
     }
@@ -418,31 +419,29 @@ public static class HookInstaller
     private static void EnsureExportLuaEntry(string scriptsDir)
     {
         string exportLua = Path.Combine(scriptsDir, "Export.lua");
-        try
+        // A write failure is not caught: like the script copies, it fails the deploy, so the
+        // caller never records an install that nothing loads.
+        if (!File.Exists(exportLua))
         {
-            if (!File.Exists(exportLua))
-            {
-                File.WriteAllText(exportLua, ExportLuaEntry + Environment.NewLine);
-                return;
-            }
-
-            string content = File.ReadAllText(exportLua);
-            if (content.Contains(ExportLuaMarker))
-            {
-                // Replace any existing entry with the one current line instead of stacking a second.
-                string stripped = UninstallCleanup.StripLinesWithMarker(content, ExportLuaMarker);
-                // Trimming before appending keeps blank lines from building up across repeated
-                // deploys.
-                File.WriteAllText(exportLua, stripped.TrimEnd() + Environment.NewLine + ExportLuaEntry + Environment.NewLine);
-            }
-            else
-            {
-                // The leading newline keeps the entry off the last line of a file that does not
-                // end in one.
-                File.AppendAllText(exportLua, Environment.NewLine + ExportLuaEntry + Environment.NewLine);
-            }
+            File.WriteAllText(exportLua, ExportLuaEntry + Environment.NewLine);
+            return;
         }
-        catch { }
+
+        string content = File.ReadAllText(exportLua);
+        if (content.Contains(ExportLuaMarker))
+        {
+            // Replace any existing entry with the one current line instead of stacking a second.
+            string stripped = UninstallCleanup.StripLinesWithMarker(content, ExportLuaMarker);
+            // Trimming before appending keeps blank lines from building up across repeated
+            // deploys.
+            File.WriteAllText(exportLua, stripped.TrimEnd() + Environment.NewLine + ExportLuaEntry + Environment.NewLine);
+        }
+        else
+        {
+            // The leading newline keeps the entry off the last line of a file that does not
+            // end in one.
+            File.AppendAllText(exportLua, Environment.NewLine + ExportLuaEntry + Environment.NewLine);
+        }
     }
 
     private static bool HookHasChanged(string installedPath) => ResourceChanged(HookResourceKey, installedPath);

@@ -137,7 +137,7 @@ public static class SaPageInstaller
                 // of whatever is there then.
                 CopyFile(bk, dest); File.Delete(bk);               // restore original, clean up
             }
-            else if (File.Exists(dest) && File.Exists(Path.Combine(srcRoot, rel)))
+            else if (SameBytes(dest, Path.Combine(srcRoot, rel)))
             {
                 tampered = true;
             }

@@ -548,12 +548,13 @@ public sealed class TdcConfigDialog : Form
                 }
             }
 
-            // Button test: show the first pressed joystick button.
-            _live.Text = "Button test: press any joystick button";
+            // Button test: show the first pressed joystick button. An import result stays on show
+            // until a button is pressed.
+            if (!_live.Text.StartsWith("Imported")) _live.Text = "Button test: press any joystick button";
             for (var i = 0; i < btns.Length; i++)
                 if (btns[i]) { _live.Text = $"Pressed: Button {i + 1}"; break; }
         }
-        else
+        else if (!_live.Text.StartsWith("Imported"))
         {
             _live.Text = "Button test: press any joystick button";
         }

@@ -194,9 +194,10 @@ public sealed class TdcInput : IDisposable
         // a reopen.
         if (_js != null && _openGuid == DeviceGuid) return true;
         DisposeDevice();
+        IDirectInputDevice8? d = null;
         try
         {
-            var d = s_dinput.CreateDevice(DeviceGuid);
+            d = s_dinput.CreateDevice(DeviceGuid);
             // Plain Layout (RawJoystickState), NOT Extended/ExtendedJoystickState. Extended reports
             // POV as a synthesized Rz axis + dwPOV=-1, dropping pure diagonals ("5" stuck, "4" dead);
             // Raw keeps real dwPOV direction buckets. Axes P1.1/S1.1 are already signed -32768..32767.
@@ -213,7 +214,8 @@ public sealed class TdcInput : IDisposable
             _js = d; _openGuid = DeviceGuid;
             return true;
         }
-        catch { DisposeDevice(); return false; }
+        // A device created before the failure is released too; _js is set only on success.
+        catch { d?.Dispose(); DisposeDevice(); return false; }
     }
 
     /// <summary>

@@ -44,8 +44,9 @@ public class ControlsTests
     public void ImportFromDcsSavesWhatTheReaderFound()
     {
         var savedGames = WriteJoystickDiff(Stick, FourWay("JOY_BTN_POV1_U", "JOY_BTN_POV1_D", "JOY_BTN_POV1_L", "JOY_BTN_POV1_R")
-            + Binding("JOY_BTN9", "Helmet Visor/NVG Toggle", Reformers("JOY_BTN3"))
-            + Binding("JOY_BTN10", "Boat Switch AFT"));
+            + Binding("JOY_BTN9", "Helmet Visor/NVG Toggle", Reformers("JOY_BTN3")));
+        // The boat switch is on an unplugged throttle: its import rescans, and the slew keeps its device.
+        WriteDiff(savedGames, "joystick", $"Throttle {{{Throttle.ToString().ToUpperInvariant()}}}.diff.lua", Binding("JOY_BTN10", "Boat Switch AFT"));
         Environment.SetEnvironmentVariable("DINPUT_DEVICES", DeviceFile("-1", Stick));
         try
         {
@@ -65,28 +66,48 @@ public class ControlsTests
         Assert.Equal((stick, true), (s.TdcDeviceGuid, s.TdcButtonMode));
         Assert.Equal(("JOY_BTN_POV1_U", "JOY_BTN_POV1_D", "JOY_BTN_POV1_L", "JOY_BTN_POV1_R"), (s.TdcBtnUp, s.TdcBtnDown, s.TdcBtnLeft, s.TdcBtnRight));
         Assert.Equal((stick, 8, 2), (s.VisorDeviceGuid, s.VisorButton, s.VisorModButton));
-        Assert.Equal((stick, 9, -1), (s.UndesigDeviceGuid, s.UndesigButton, s.UndesigModButton));
+        Assert.Equal((Throttle.ToString(), 9, -1), (s.UndesigDeviceGuid, s.UndesigButton, s.UndesigModButton));
         // No Auto Acq binding in the files: "nothing found" leaves the switch unbound.
         Assert.Equal(("", -1), (s.ZoomSwitchDeviceGuid, s.ZoomFwdButton));
+    }
+
+    // The saved slew device is unplugged: OK keeps it, in slew mode, rather than the Keyboard the combo shows.
+    [Fact]
+    public void OkKeepsAnUnpluggedSlewDevice()
+    {
+        Environment.SetEnvironmentVariable("DINPUT_DEVICES", DeviceFile("-1", Stick));
+        try
+        {
+            using var form = new ControlsForm(new AppSettings { TdcDeviceGuid = Throttle.ToString() });
+            form.Show();
+            var loading = typeof(ControlsForm).GetField("loading", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            for (var i = 0; i < 200 && (bool)loading.GetValue(form)!; i++) { Application.DoEvents(); Thread.Sleep(25); }
+            form.AcceptButton!.PerformClick();
+            form.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("DINPUT_DEVICES", null); }
+
+        var s = AppSettings.Load();
+        Assert.Equal((Throttle.ToString(), false), (s.TdcDeviceGuid, s.TdcKeyboardMode));
     }
 
     [Fact]
     public void StartupDetectsBindingsAndClearsAbsentDevices()
     {
-        // Only the TDC keys are found: they are saved before ClearStaleBindings starts in the
-        // background, so no later save on the main thread races with the one that clears.
-        var savedGames = TestEnvironment.NewFolder();
+        // The absent devices are cleared before the switch detection, which then finds the Auto
+        // Acq switch again on the attached stick.
+        var savedGames = WriteJoystickDiff(Stick, AutoAcq("JOY_BTN5", "JOY_BTN6", "JOY_BTN7"));
         WriteDiff(savedGames, "keyboard", "Keyboard.diff.lua", FourWay("Num8", "Num2", "Num4", "Num6"));
         var home = TestEnvironment.NewFolder();
         var config = Path.Combine(home, ".config", "DcsWebDatalink");
         Directory.CreateDirectory(config);
         File.WriteAllText(Path.Combine(config, "hook-installed"), "");
         var settingsFile = Path.Combine(config, "settings.json");
-        // Terms and version already seen, nothing bound yet but a visor on a device that is gone.
+        // Terms and version already seen, nothing bound yet but a visor and the Auto Acq switch on a device that is gone.
         File.WriteAllText(settingsFile, JsonSerializer.Serialize(new AppSettings
         {
             AcceptedTermsVersion = "2026-07", LastRunVersion = "1.0.0", DcsSavedGamesFolder = savedGames,
-            VisorDeviceGuid = Throttle.ToString(), VisorButton = 3,
+            VisorDeviceGuid = Throttle.ToString(), VisorButton = 3, ZoomSwitchDeviceGuid = Throttle.ToString(), ZoomFwdButton = 1,
         }));
 
         var start = new ProcessStartInfo("mono", $"\"{TestEnvironment.ProgramExe}\"") { UseShellExecute = false };
@@ -98,7 +119,7 @@ public class ControlsTests
         {
             try
             {
-                for (var i = 0; i < 240 && !(s is { TdcKeyboardMode: true, VisorDeviceGuid: "" }); i++)
+                for (var i = 0; i < 240 && !(s is { TdcKeyboardMode: true, VisorDeviceGuid: "", ZoomFwdButton: 4 }); i++)
                 {
                     Thread.Sleep(250);
                     try { s = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(settingsFile)); } catch (Exception) { }
@@ -109,6 +130,7 @@ public class ControlsTests
 
         Assert.Equal((true, "", 104, 98, 100, 102), (s!.TdcKeyboardMode, s.TdcDeviceGuid, s.TdcKeyUp, s.TdcKeyDown, s.TdcKeyLeft, s.TdcKeyRight));
         Assert.Equal(("", -1), (s.VisorDeviceGuid, s.VisorButton));
+        Assert.Equal((Stick.ToString(), 4, 5, 6), (s.ZoomSwitchDeviceGuid, s.ZoomFwdButton, s.ZoomAftButton, s.ZoomPressButton));
     }
 
     // The TDC dialog, which the program never opens: OK saves the device and axes chosen in it.

@@ -312,6 +312,11 @@ public class OverlayDeployTests
         Assert.False(File.Exists(Path.Combine(savedGames, "Scripts", "WebDatalink_Export.lua")));
         Assert.Equal(ArtifactState.Current, DcsHookInstaller.HookStale(settings));
 
+        // An Export.lua that lost the entry (a game update) is stale, and the refresh puts it back.
+        File.WriteAllText(exportLua, "dofile('Tacview.lua')\n");
+        Assert.Equal(new[] { savedGames }, DcsHookInstaller.EnsureDeployedToAll(new[] { savedGames }));
+        Assert.Equal(ArtifactState.Current, DcsHookInstaller.HookStale(settings));
+
         File.WriteAllText(exportLua, "dofile('Tacview.lua')\ndofile('Scripts/ModernF15E_Export.lua')\n");
         Assert.Equal(ArtifactState.Stale, DcsHookInstaller.HookStale(settings));
 

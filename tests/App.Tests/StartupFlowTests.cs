@@ -64,8 +64,8 @@ public class StartupFlowTests
         Assert.False(File.Exists(Marker(home)));
     }
 
-    // J7: a later start refreshes the saved folder's hook silently and keeps that folder saved
-    // while a newer folder without the hook exists.
+    // J7: a later start refreshes the saved folder's outdated hook silently and keeps that folder
+    // saved while a newer folder without the hook exists.
     [Fact]
     public void LaterStartKeepsTheSavedFolderThatHoldsTheHook()
     {
@@ -73,6 +73,7 @@ public class StartupFlowTests
         var dcs = SavedGames(home, "DCS", logHoursAgo: 5);
         var openBeta = SavedGames(home, "DCS.openbeta", logHoursAgo: 1);
         HookInstaller2.InstallHookFiles(dcs);
+        File.AppendAllText(Path.Combine(dcs, "Scripts", "Hooks", HookInstaller2.HookScriptName), "-- an older build\n");
         var settingsFile = Path.Combine(home, ".config", "DcsWebDatalink", "settings.json");
         Directory.CreateDirectory(Path.GetDirectoryName(settingsFile)!);
         File.WriteAllText(Marker(home), "");
@@ -96,6 +97,7 @@ public class StartupFlowTests
 
         Assert.True(up);
         Assert.Equal(dcs, JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(settingsFile))!.DcsSavedGamesFolder);
+        Assert.Equal(HookFolderStatus.Current, HookInstaller2.GetInstallStatus(dcs));
         Assert.False(Directory.Exists(Path.Combine(openBeta, "Scripts")));
     }
 

@@ -108,11 +108,12 @@ public sealed class DonorMapServer : IDisposable
     {
         while (running)
         {
+            System.Net.HttpListenerContext? context = null;
             try
             {
-                // This blocks until a request arrives. Any failure on one request is swallowed and
-                // the loop goes on serving, unless running has been cleared.
-                var context = listener.GetContext();
+                // This blocks until a request arrives. Any failure on one request aborts its
+                // response and the loop goes on serving, unless running has been cleared.
+                context = listener.GetContext();
                 string str, contentType;
                 // Every path except the snapshot endpoint gets the page. A missing Url is treated
                 // as the root.
@@ -134,7 +135,7 @@ public sealed class DonorMapServer : IDisposable
                 context.Response.OutputStream.Write(bytes);
                 context.Response.Close();
             }
-            catch { if (!running) break; }
+            catch { context?.Response.Abort(); if (!running) break; }
         }
     }
 

@@ -241,6 +241,8 @@ public static class HookInstaller2
     {
         string hookLua = Path.Combine(folder, "Scripts", "Hooks", HookScriptName);
         string exportLua = Path.Combine(folder, "Scripts", ExportScriptName);
+        if (!HasHookFile(folder))
+            return HookFolderStatus.NotInstalled;
         // A leftover legacy hook file forces a reinstall even when the current hook and export
         // scripts match the embedded copies, because reinstalling runs RemoveLegacyWebDatalink.
         if (File.Exists(Path.Combine(folder, "Scripts", "Hooks", LegacyHookScriptName))

@@ -172,9 +172,9 @@ internal static class Startup
 
 
 
-        // This runs in the background without being awaited, while the detection below keeps
-        // editing the same settings object on this thread. Both can write and save it.
-        _ = Task.Run(ClearStaleBindings);
+        // This runs on this thread before the detection below, which edits and saves the same
+        // settings object, so a cleared switch can be detected again in the same start.
+        ClearStaleBindings();
 
 
         if (string.IsNullOrEmpty(settings.ZoomSwitchDeviceGuid))
